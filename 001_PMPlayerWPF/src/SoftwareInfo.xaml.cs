@@ -1,0 +1,59 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.IO;
+using System.Diagnostics;
+namespace PMPlayerWPF
+{
+    /// <summary>
+    /// Interaction logic for SoftwareInfo.xaml
+    /// </summary>
+    public partial class SoftwareInfo : Window
+    {
+        /// <summary>
+        /// Versions are read once at construction, not on each activation despite the method name.
+        /// </summary>
+        public SoftwareInfo()
+        {
+            InitializeComponent();
+            this.MouseDown += new System.Windows.Input.MouseButtonEventHandler(SwInfo_MouseDown);
+            SwInfo_Activated();
+        }
+
+        private void SwInfo_MouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        {
+            if (e.LeftButton == System.Windows.Input.MouseButtonState.Pressed)
+            {
+                this.DragMove();
+            }
+        }
+
+        private void SwInfo_Activated()
+        {
+            // Without Info.ini the product version label stays empty; the DLL lines still run.
+            if (File.Exists(System.Windows.Forms.Application.StartupPath + "\\Info.ini"))
+            {
+                KWorld.GetIniFile infoIniFile = new KWorld.GetIniFile(System.Windows.Forms.Application.StartupPath + "\\Info.ini");
+                this.lbScreenShareVer.Content = infoIniFile.GetStrValue("Information", "Version", "");
+                infoIniFile.Dispose();
+            }
+            // Relative names resolve against the current directory, not the startup folder; a
+            // missing DLL throws here and the window is not created.
+            FileVersionInfo fvi = FileVersionInfo.GetVersionInfo("PMPlayerExport.dll");
+            // Some version resources use commas as separators, e.g. "1, 2, 0, 5" becomes "1. 2. 0.
+            // 5".
+            this.lbExportDllVer.Content = fvi.FileVersion.Replace(',', '.');
+            fvi = FileVersionInfo.GetVersionInfo("PMPlayerManaged.dll");
+            this.lbManagedDllVer.Content = fvi.FileVersion.Replace(',', '.');
+            fvi = FileVersionInfo.GetVersionInfo("DXGIDuplicator.dll");
+            this.lbDXGIDupDllVer.Content = fvi.FileVersion.Replace(',', '.');
+            
+        }
+
+        private void btnOK_Click(object sender, RoutedEventArgs e)
+        {
+            this.Hide();
+        }
+    }
+}
