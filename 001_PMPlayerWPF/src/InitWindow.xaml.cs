@@ -78,7 +78,7 @@ namespace PMPlayerWPF
             Hide();
             if (File.Exists(System.Windows.Forms.Application.StartupPath + "\\Info.ini"))
             {
-                KWorld.GetIniFile infoIniFile = new KWorld.GetIniFile(System.Windows.Forms.Application.StartupPath + "\\Info.ini");
+                TalviVel.GetIniFile infoIniFile = new TalviVel.GetIniFile(System.Windows.Forms.Application.StartupPath + "\\Info.ini");
                 // strProduct stays null when Info.ini is missing; the process lookup and the
                 // message below then run with no product name.
                 strProduct = infoIniFile.GetStrValue("Information", "Product", "");
@@ -162,8 +162,9 @@ namespace PMPlayerWPF
             this.DragMove();
         }
         /// <summary>
-        /// The tab pages are hosted by moving each page's grBase into the ScrollViewer on
-        /// selection; errors from reparenting are swallowed so a tab switch never ends the tool.
+        /// The tab pages are hosted by moving each page's grBase out of its own window into the
+        /// ScrollViewer on selection; errors from reparenting are swallowed so a tab switch never
+        /// ends the tool.
         /// </summary>
         void tcSetup_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
         {
@@ -180,10 +181,12 @@ namespace PMPlayerWPF
                     
                     case 0:
                         this.tbSystemEvaluation.Foreground = Brushes.Blue;
+                        GmailSettingSF.Content = null;
                         svSystemEvaluation.Content = GmailSettingSF.grBase;
                         break;
                     case 1:
                         this.tbNetworkDiag.Foreground = Brushes.Blue;
+                        NetworkDiagSF.Content = null;
                         svNetworkDiag.Content = NetworkDiagSF.grBase;
                         break;
                 }

@@ -34,7 +34,7 @@ namespace PMPlayerWPF
             // Without Info.ini the product version label stays empty; the DLL lines still run.
             if (File.Exists(System.Windows.Forms.Application.StartupPath + "\\Info.ini"))
             {
-                KWorld.GetIniFile infoIniFile = new KWorld.GetIniFile(System.Windows.Forms.Application.StartupPath + "\\Info.ini");
+                TalviVel.GetIniFile infoIniFile = new TalviVel.GetIniFile(System.Windows.Forms.Application.StartupPath + "\\Info.ini");
                 this.lbScreenShareVer.Content = infoIniFile.GetStrValue("Information", "Version", "");
                 infoIniFile.Dispose();
             }
