@@ -7,6 +7,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 
 namespace PeerMedia
@@ -126,6 +128,7 @@ namespace PeerMedia
         public Dictionary<string, int> State = new Dictionary<string, int>();
 
         static List<StandInReceiver> s_All;
+        public static int RemoteCommandPort = 6619;
 
         public static List<StandInReceiver> All
         {
@@ -158,10 +161,18 @@ namespace PeerMedia
             {
                 string line = raw.Trim();
                 int eq = line.IndexOf('=');
-                if (line.StartsWith("["))
+                if (line == "[Engine]")
+                {
+                    current = null;
+                }
+                else if (line.StartsWith("["))
                 {
                     current = new StandInReceiver();
                     list.Add(current);
+                }
+                else if (current == null && line.StartsWith("RemoteCommandPort="))
+                {
+                    int.TryParse(line.Substring(eq + 1), out RemoteCommandPort);
                 }
                 else if (current != null && eq > 0 && !line.StartsWith(";"))
                 {
@@ -529,6 +540,8 @@ namespace PeerMedia
         {
             lock (m_Handlers)
             {
+                if (m_RemoteListener == null)
+                    StartRemoteListener();
                 List<CommandHandler> list;
                 if (!m_Handlers.TryGetValue(name, out list))
                     m_Handlers[name] = list = new List<CommandHandler>();
@@ -544,6 +557,44 @@ namespace PeerMedia
                 if (m_Handlers.TryGetValue(name, out list))
                     list.Remove(handler);
             }
+        }
+
+        TcpListener m_RemoteListener;
+
+        /// <summary>
+        /// The stand-in's receivers send their remote commands as text lines, one command name a
+        /// line, to RemoteCommandPort (PMPlayerStandIn.ini [Engine]) on this machine.
+        /// </summary>
+        void StartRemoteListener()
+        {
+            // Loading the receivers reads the port too.
+            List<StandInReceiver> receivers = StandInReceiver.All;
+            m_RemoteListener = new TcpListener(IPAddress.Loopback, StandInReceiver.RemoteCommandPort);
+            try
+            {
+                m_RemoteListener.Start();
+            }
+            catch (SocketException)
+            {
+                // Another client on this machine already listens for the receivers.
+                return;
+            }
+            EngineThread.Run(delegate
+            {
+                while (true)
+                {
+                    using (TcpClient client = m_RemoteListener.AcceptTcpClient())
+                    using (StreamReader reader = new StreamReader(client.GetStream()))
+                    {
+                        string line;
+                        while ((line = reader.ReadLine()) != null)
+                        {
+                            if (line.Trim().Length > 0)
+                                ReceiveRemoteCommand(line.Trim());
+                        }
+                    }
+                }
+            });
         }
 
         /// <summary>

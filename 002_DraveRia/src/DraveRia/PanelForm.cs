@@ -12,7 +12,6 @@ using System.Windows.Media.Imaging;
 using System.Runtime.InteropServices;
 using System.Windows.Threading;
 
-using PMPlayerLib;
 using TalviVel;
 using System.Diagnostics;
 

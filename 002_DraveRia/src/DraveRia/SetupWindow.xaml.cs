@@ -47,9 +47,15 @@ namespace DraveRia
                     {
                         this.tbDiscoveryServer.Foreground = System.Windows.Media.Brushes.Blue;
                         this.tbGmailSetting.Foreground = System.Windows.Media.Brushes.Black;
-                        // Only index 0 is handled, so selecting the Server Setting tab leaves the
-                        // colours and content unchanged.
+                        this.DiscoverySF.Content = null;
                         this.svDiscoveryServer.Content = this.DiscoverySF.grBase;
+                    }
+                    else if (currentID == 1)
+                    {
+                        this.tbDiscoveryServer.Foreground = System.Windows.Media.Brushes.Black;
+                        this.tbGmailSetting.Foreground = System.Windows.Media.Brushes.Blue;
+                        this.GmailSettingSF.Content = null;
+                        this.svGmailSetup.Content = this.GmailSettingSF.grBase;
                     }
                 }
                 catch
