@@ -60,7 +60,7 @@ public partial class App : System.Windows.Application
         var previewArg = e.Args.FirstOrDefault(a => a.StartsWith("--render-preview=", StringComparison.Ordinal));
         if (previewArg?["--render-preview=".Length..] is { } previewPath)
         {
-            var preview = new MainWindow(autoStart: true);
+            var preview = new MainWindow(preview: true);
             var panel = (System.Windows.FrameworkElement)preview.Content;
             panel.Measure(new System.Windows.Size(1060, 710));
             panel.Arrange(new System.Windows.Rect(0, 0, 1060, 710));

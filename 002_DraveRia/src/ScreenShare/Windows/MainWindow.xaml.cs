@@ -372,6 +372,33 @@ public partial class MainWindow : Window
         }
     }
 
+    /// <summary>
+    /// Records a read mode as the user's preference. The two enums are numbered differently, so
+    /// the mode is mapped by name; Unknown is ignored. A failed save puts the previous preference
+    /// back without throwing, so callers see the preference still missing.
+    /// </summary>
+    private void RememberProjectionMode(ProjectionMode mode)
+    {
+        ProjectionPreference preference;
+        switch (mode)
+        {
+            case ProjectionMode.Extend: preference = ProjectionPreference.Extend; break;
+            case ProjectionMode.Duplicate: preference = ProjectionPreference.Duplicate; break;
+            default: return;
+        }
+        var previous = _settings.ProjectionMode;
+        _settings.ProjectionMode = preference;
+        try
+        {
+            if (!_preview) SettingsStore.Save(_settings);
+        }
+        catch (Exception ex)
+        {
+            _settings.ProjectionMode = previous;
+            Log("无法保存显示模式偏好：" + ex.Message);
+        }
+    }
+
     private void RefreshProjectionUi()
     {
         var snapshot = _lastProjectionSnapshot;
