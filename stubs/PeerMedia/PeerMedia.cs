@@ -371,20 +371,27 @@ namespace PeerMedia
         volatile bool m_Probing;
         volatile bool m_Scanning;
 
+        int m_ScanGeneration;
+
         /// <summary>
-        /// The scan reports each receiver of the settings file once, as the domain runs.
+        /// While the scan runs, each receiver of the settings file is reported every three
+        /// seconds, as receivers keep announcing themselves; a listener that starts late still
+        /// hears them.
         /// </summary>
         public void StartScanBelongings()
         {
+            if (m_Scanning)
+                return;
             m_Scanning = true;
+            int generation = Interlocked.Increment(ref m_ScanGeneration);
             EngineThread.Run(delegate
             {
                 PostStatus(PMDomainNotification.DomainStatus.DM_DOMAIN_STATUS_STARTING);
-                foreach (StandInReceiver r in StandInReceiver.All)
+                while (m_Scanning && generation == m_ScanGeneration)
                 {
-                    if (!m_Scanning)
-                        return;
-                    PostRecord(PMDomainNotification.DomainStatus.DM_DOMAIN_STATUS_RUNNING, r, IntPtr.Zero);
+                    foreach (StandInReceiver r in StandInReceiver.All)
+                        PostRecord(PMDomainNotification.DomainStatus.DM_DOMAIN_STATUS_RUNNING, r, IntPtr.Zero);
+                    Thread.Sleep(3000);
                 }
             });
         }
@@ -392,6 +399,7 @@ namespace PeerMedia
         public void StopScanBelongings()
         {
             m_Scanning = false;
+            Interlocked.Increment(ref m_ScanGeneration);
             EngineThread.Run(delegate { PostStatus(PMDomainNotification.DomainStatus.DM_DOMAIN_STATUS_STOPPED); });
         }
 
