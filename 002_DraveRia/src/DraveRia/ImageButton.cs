@@ -13,15 +13,15 @@ namespace ScreenShare
     /// </summary>
     public class ImageButton : Button
     {
-        public ImageSource ImageUp;
-        public ImageSource ImageHover;
-        public ImageSource ImageDown;
-        public ImageSource ImageDisable;
-        public ImageSource ImageLoad;
+        public ImageSource ImageUp { get; set; }
+        public ImageSource ImageHover { get; set; }
+        public ImageSource ImageDown { get; set; }
+        public ImageSource ImageDisable { get; set; }
+        public ImageSource ImageLoad { get; set; }
         /// <summary>
         /// The kind of button, set by its owner.
         /// </summary>
-        public int Type;
+        public int Type { get; set; }
 
         readonly Image m_Image = new Image();
         readonly RotateTransform m_Rotate = new RotateTransform();
