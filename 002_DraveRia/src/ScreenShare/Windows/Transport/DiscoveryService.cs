@@ -28,7 +28,14 @@ public sealed class DiscoveryService : IDisposable
     {
         var socket = EnsureListening();
         _timer ??= new Timer(_ => ExpireAndProbe(), null, TimeSpan.Zero, TimeSpan.FromSeconds(2));
-        Send(socket, IPAddress.Broadcast);
+        try
+        {
+            Send(socket, IPAddress.Broadcast);
+        }
+        catch (SocketException)
+        {
+            // No network yet: the timer probes again every two seconds.
+        }
     }
 
     /// <summary>Sends the probe to one address; the answer arrives through ReceiversChanged.</summary>
