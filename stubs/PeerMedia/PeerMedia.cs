@@ -291,21 +291,6 @@ namespace PeerMedia
             lock (m_Executors)
                 m_Executors[name] = executor;
         }
-
-        /// <summary>
-        /// Hands the work to the named executor without waiting, or runs it here when none is
-        /// registered.
-        /// </summary>
-        internal void Execute(string name, ThreadStart work)
-        {
-            OperationExecutor executor;
-            lock (m_Executors)
-                m_Executors.TryGetValue(name, out executor);
-            if (executor != null)
-                executor(new OperationManaged(work), false);
-            else
-                work();
-        }
     }
 
     public class PropertyManagerManaged
