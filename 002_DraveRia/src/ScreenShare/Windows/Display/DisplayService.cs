@@ -17,7 +17,7 @@ public sealed class DisplayService
     public DisplaySnapshot Inspect()
     {
         var displays = GetDisplays().ToList();
-        var linked = displays.FirstOrDefault(d => d.IsVirtual && d.IsActive);
+        var linked = Linked(displays);
         // Only what shapes the desktop goes into the key, so it changes only with the layout.
         var key = string.Join(";", displays.Where(d => d.IsActive).OrderBy(d => d.DeviceName, StringComparer.Ordinal)
             .Select(d => $"{d.DeviceName}@{d.X},{d.Y},{d.Width}x{d.Height}{(d.IsPrimary ? "*" : "")}"));
@@ -65,7 +65,9 @@ public sealed class DisplayService
         }
     }
 
-    public DisplayInfo? GetLinkedVirtualDisplay() => GetDisplays().FirstOrDefault(d => d.IsVirtual && d.IsActive);
+    public DisplayInfo? GetLinkedVirtualDisplay() => Linked(GetDisplays());
+
+    private static DisplayInfo? Linked(IEnumerable<DisplayInfo> displays) => displays.FirstOrDefault(d => d.IsVirtual && d.IsActive);
 
     /// <summary>
     /// Sets the virtual display's mode. Without a linked virtual display there is nothing to
@@ -74,8 +76,9 @@ public sealed class DisplayService
     /// </summary>
     public Task ApplyExtendedResolutionAsync(int width, int height, CancellationToken ct) => Task.Run(() =>
     {
-        if (GetLinkedVirtualDisplay() is not { } linked) return;
-        if (Inspect().Mode == ProjectionMode.Duplicate || (linked.Width == width && linked.Height == height)) return;
+        var snapshot = Inspect();
+        if (snapshot.LinkedVirtualDisplay is not { } linked) return;
+        if (snapshot.Mode == ProjectionMode.Duplicate || (linked.Width == width && linked.Height == height)) return;
         var mode = NewMode();
         mode.dmPelsWidth = width;
         mode.dmPelsHeight = height;
@@ -87,7 +90,8 @@ public sealed class DisplayService
     /// <summary>Attaches the virtual output: in the extend topology when extend, else the duplicate one.</summary>
     public Task EnsureVirtualDisplayAsync(CancellationToken ct, bool extend) => Task.Run(async () =>
     {
-        if (GetLinkedVirtualDisplay() is not null && (!extend || ReadMode() == ProjectionMode.Extend)) return;
+        var snapshot = Inspect();
+        if (snapshot.LinkedVirtualDisplay is not null && (!extend || snapshot.Mode == ProjectionMode.Extend)) return;
         ApplyTopology(extend ? Native.TopologyExtend : Native.TopologyClone);
         await WaitForAsync(() => GetLinkedVirtualDisplay() is not null, ct);
         if (GetLinkedVirtualDisplay() is null)
@@ -122,8 +126,6 @@ public sealed class DisplayService
         Check(Native.ChangeDisplaySettingsEx(null, IntPtr.Zero, IntPtr.Zero, 0, IntPtr.Zero), "关闭虚拟屏幕");
         if (!quitting) await WaitForAsync(() => GetLinkedVirtualDisplay() is null, ct);
     }, ct);
-
-    private ProjectionMode ReadMode() => ReadMode(GetDisplays().ToList(), GetLinkedVirtualDisplay());
 
     /// <summary>
     /// The topology Windows reports; when it reports neither clone nor extend, the linked virtual
