@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Windows;
+using System.Windows.Threading;
 using Microsoft.Win32;
 
 namespace DraveRia
@@ -35,11 +36,15 @@ namespace DraveRia
 
             StartupWindow = new Startup();
             StartupWindow.Show();
-            // The panel stays hidden until a receiver is connected.
-            MainPanel = new PanelForm();
-            // Its constructor closes the splash.
-            SetupWindowSF = new SetupWindow();
-            SetupWindowSF.Show();
+            // Background priority runs after the splash has been rendered, so it is seen.
+            Dispatcher.BeginInvoke(DispatcherPriority.Background, (Action)delegate
+            {
+                // The panel stays hidden until a receiver is connected.
+                MainPanel = new PanelForm();
+                // Its constructor closes the splash.
+                SetupWindowSF = new SetupWindow();
+                SetupWindowSF.Show();
+            });
             this.Loaded += delegate { this.Hide(); };
         }
     }

@@ -211,8 +211,32 @@ namespace DraveRia
             System.Environment.Exit(0);
         }
 
+        /// <summary>
+        /// Toggles the feature choice of the selected server: the server list is locked while the
+        /// choice is open, and OK stores it in the record that Connect later uses.
+        /// </summary>
         private void btSetting_Click(object sender, RoutedEventArgs e)
         {
+            if (cbSelectServer.SelectedIndex == -1)
+                return;
+            BelongingsRecordManaged Record = (BelongingsRecordManaged)ServerRecord[cbSelectServer.SelectedIndex];
+            if (cbSelectServer.IsEnabled)
+            {
+                // Wanted feature 1 is RemoteDesktop and 2 is WebCam, as addBelongingRecord maps them.
+                cbWantedFeature.SelectedIndex = Record.m_WantedFeature == 2 ? 1 : 0;
+                lbWantedFeature.Visibility = System.Windows.Visibility.Visible;
+                cbWantedFeature.Visibility = System.Windows.Visibility.Visible;
+                cbSelectServer.IsEnabled = false;
+                btSetting.Content = InitWindow.MainPanel.GetLanuageString("OK", "OK");
+            }
+            else
+            {
+                Record.m_WantedFeature = (UInt32)(cbWantedFeature.SelectedIndex == 1 ? 2 : 1);
+                lbWantedFeature.Visibility = System.Windows.Visibility.Hidden;
+                cbWantedFeature.Visibility = System.Windows.Visibility.Hidden;
+                cbSelectServer.IsEnabled = true;
+                btSetting.Content = InitWindow.MainPanel.GetLanuageString("Setting", "Setting");
+            }
         }
 
         private void NewVideoAction()
