@@ -1,11 +1,16 @@
 // STAND-IN: this is not the media engine. It stands in for the native PeerMedia engine
 // (PMPlayerManaged.dll with PMPlayerExport.dll and DXGIDuplicator.dll) so that the diagnostics
-// tool and the DraveRia client build and run. It captures, encodes and sends nothing: it answers
-// every call the two programs make, from the receivers listed in PMPlayerStandIn.ini beside this
-// DLL, with the notifications, replies and threads the programs wait for.
+// tool and the DraveRia client build and run. It sends nothing to a receiver: it answers every
+// call the two programs make, from the receivers and the server account listed in
+// PMPlayerStandIn.ini beside this DLL, with the notifications, replies and threads the programs
+// wait for. A playing session captures the primary screen and encodes it as JPEG into memory, at
+// most 30 frames a second, so the frame rate it reports is what this machine achieves.
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -125,10 +130,20 @@ namespace PeerMedia
         public string Address;
         public int Port;
         public string LoginCode;
+        /// <summary>
+        /// Set for a receiver found through the server rather than on the LAN.
+        /// </summary>
+        public string Jid;
         public Dictionary<string, int> State = new Dictionary<string, int>();
 
         static List<StandInReceiver> s_All;
         public static int RemoteCommandPort = 6619;
+        /// <summary>
+        /// The one account the server domain accepts ([Server] of the settings file); none when
+        /// the file has no such section.
+        /// </summary>
+        public static string ServerAccount;
+        public static string ServerPassword;
 
         public static List<StandInReceiver> All
         {
@@ -157,22 +172,32 @@ namespace PeerMedia
         {
             List<StandInReceiver> list = new List<StandInReceiver>();
             StandInReceiver current = null;
+            string section = null;
             foreach (string raw in File.Exists(path) ? File.ReadAllLines(path) : new string[0])
             {
                 string line = raw.Trim();
                 int eq = line.IndexOf('=');
-                if (line == "[Engine]")
+                if (line == "[Engine]" || line == "[Server]")
                 {
                     current = null;
+                    section = line;
                 }
                 else if (line.StartsWith("["))
                 {
                     current = new StandInReceiver();
                     list.Add(current);
                 }
-                else if (current == null && line.StartsWith("RemoteCommandPort="))
+                else if (current == null && section == "[Engine]" && line.StartsWith("RemoteCommandPort="))
                 {
                     int.TryParse(line.Substring(eq + 1), out RemoteCommandPort);
+                }
+                else if (current == null && section == "[Server]" && line.StartsWith("Account="))
+                {
+                    ServerAccount = line.Substring(eq + 1).Trim();
+                }
+                else if (current == null && section == "[Server]" && line.StartsWith("Password="))
+                {
+                    ServerPassword = line.Substring(eq + 1).Trim();
                 }
                 else if (current != null && eq > 0 && !line.StartsWith(";"))
                 {
@@ -182,6 +207,7 @@ namespace PeerMedia
                     if (key == "Name") current.Name = value;
                     else if (key == "Address") current.Address = value;
                     else if (key == "LoginCode") current.LoginCode = value;
+                    else if (key == "Jid") current.Jid = value;
                     else if (key == "Port") int.TryParse(value, out current.Port);
                     else if (int.TryParse(value, out number)) current.State[key] = number;
                 }
@@ -261,35 +287,31 @@ namespace PeerMedia
         }
     }
 
+    /// <summary>
+    /// The stand-in runs its work on its own threads and hands no operation to an executor, so
+    /// no operation is ever made or executed.
+    /// </summary>
     public class OperationManaged
     {
-        readonly ThreadStart m_Work;
-
-        public OperationManaged(ThreadStart work)
-        {
-            m_Work = work;
-        }
-
         public void ExecOperation()
         {
-            m_Work();
         }
     }
 
     public class OperationManagerManaged
     {
         static readonly OperationManagerManaged s_Default = new OperationManagerManaged();
-        readonly Dictionary<string, OperationExecutor> m_Executors = new Dictionary<string, OperationExecutor>();
 
         public static OperationManagerManaged defaultOperationManager()
         {
             return s_Default;
         }
 
+        /// <summary>
+        /// Accepted and not kept: see OperationManaged.
+        /// </summary>
         public void RegisterExecutor(string name, OperationExecutor executor)
         {
-            lock (m_Executors)
-                m_Executors[name] = executor;
         }
     }
 
@@ -297,7 +319,6 @@ namespace PeerMedia
     {
         static readonly PropertyManagerManaged s_Default = new PropertyManagerManaged();
         readonly Dictionary<string, object> m_Properties = new Dictionary<string, object>();
-        readonly List<KeyValuePair<string, PropertyObserver>> m_Observers = new List<KeyValuePair<string, PropertyObserver>>();
 
         PropertyManagerManaged()
         {
@@ -322,29 +343,26 @@ namespace PeerMedia
             }
         }
 
+        /// <summary>
+        /// The stand-in's properties never change, so the observer is never called; the handle
+        /// only names it.
+        /// </summary>
         public object AddObserver(string name, PropertyObserver observer)
         {
-            KeyValuePair<string, PropertyObserver> handle = new KeyValuePair<string, PropertyObserver>(name, observer);
-            lock (m_Properties)
-                m_Observers.Add(handle);
-            return handle;
+            return new KeyValuePair<string, PropertyObserver>(name, observer);
         }
     }
 
     public class PMPBCManaged
     {
-        internal int m_StreamMode;
-
         /// <summary>
-        /// PM_PBC_CMD_Set_StreamMode {Mode}: 1 presentation, 2 video, 3 auto. The reply comes
-        /// once, from another thread.
+        /// PM_PBC_CMD_Set_StreamMode {Mode}: 1 presentation, 2 video, 3 auto, accepted with an
+        /// empty reply. The reply comes once, from another thread.
         /// </summary>
         public void Command(string name, Dictionary<string, object> data, CommandHandler reply)
         {
             Dictionary<string, object> result = new Dictionary<string, object>();
-            if (name == "PM_PBC_CMD_Set_StreamMode" && data != null && data.ContainsKey("Mode"))
-                m_StreamMode = (int)data["Mode"];
-            else
+            if (name != "PM_PBC_CMD_Set_StreamMode" || data == null || !data.ContainsKey("Mode"))
                 result["ErrorCode"] = (int)PMPlayerError.PMPlayerError_Command_HandlerNotFound;
             EngineThread.Run(delegate { if (reply != null) reply(result, new Dictionary<string, object>()); });
         }
@@ -357,11 +375,17 @@ namespace PeerMedia
         volatile bool m_Scanning;
 
         int m_ScanGeneration;
+        /// <summary>
+        /// The server domain's handle while it is connected, zero otherwise; PMPlayerManaged's
+        /// login and logout set it.
+        /// </summary>
+        internal IntPtr m_ServerDomain = IntPtr.Zero;
 
         /// <summary>
         /// While the scan runs, each receiver of the settings file is reported every three
         /// seconds, as receivers keep announcing themselves; a listener that starts late still
-        /// hears them.
+        /// hears them. A receiver with a Jid is reported only while the server domain is
+        /// connected, as found through the server.
         /// </summary>
         public void StartScanBelongings()
         {
@@ -374,8 +398,14 @@ namespace PeerMedia
                 PostStatus(PMDomainNotification.DomainStatus.DM_DOMAIN_STATUS_STARTING);
                 while (m_Scanning && generation == m_ScanGeneration)
                 {
+                    IntPtr server = m_ServerDomain;
                     foreach (StandInReceiver r in StandInReceiver.All)
-                        PostRecord(PMDomainNotification.DomainStatus.DM_DOMAIN_STATUS_RUNNING, r, IntPtr.Zero);
+                    {
+                        if (string.IsNullOrEmpty(r.Jid))
+                            PostRecord(PMDomainNotification.DomainStatus.DM_DOMAIN_STATUS_RUNNING, r, IntPtr.Zero);
+                        else if (server != IntPtr.Zero)
+                            PostRecord(PMDomainNotification.DomainStatus.DM_DOMAIN_STATUS_RUNNING, r, server);
+                    }
                     Thread.Sleep(3000);
                 }
             });
@@ -389,7 +419,7 @@ namespace PeerMedia
         }
 
         /// <summary>
-        /// Begin, one record a receiver, end; StopProbeDomain ends it early.
+        /// Begin, one record a LAN receiver, end; StopProbeDomain ends it early.
         /// </summary>
         public void StartProbeDomain(IntPtr domain)
         {
@@ -399,6 +429,8 @@ namespace PeerMedia
                 PostStatus(PMDomainNotification.DomainStatus.DM_DOMAIN_STATUS_PROBELANBEGIN);
                 foreach (StandInReceiver r in StandInReceiver.All)
                 {
+                    if (!string.IsNullOrEmpty(r.Jid))
+                        continue;
                     Thread.Sleep(500);
                     if (!m_Probing)
                         break;
@@ -421,8 +453,13 @@ namespace PeerMedia
             EngineThread.Post(SCAN_STATUS, data);
         }
 
+        /// <summary>
+        /// A receiver with a Jid is reported as found through the server (Jingle, with its jid),
+        /// the others as found on the LAN.
+        /// </summary>
         static void PostRecord(int status, StandInReceiver r, IntPtr domain)
         {
+            bool server = !string.IsNullOrEmpty(r.Jid);
             Dictionary<string, object> data = new Dictionary<string, object>();
             data["Status"] = status;
             data["m_SupportedFeatures"] = (uint)7;
@@ -434,12 +471,12 @@ namespace PeerMedia
             data["m_Port"] = r.Port;
             data["m_DeviceType"] = 0;
             data["m_DiscoveringState"] = BelongingsState.DM_BELONGINGS_STATUS_DISCOVERING;
-            data["m_CommWay"] = DiscoveryWay.Lan_Scanning;
+            data["m_CommWay"] = server ? DiscoveryWay.Jingle : DiscoveryWay.Lan_Scanning;
             data["m_UIDLength"] = 0;
             data["m_UID"] = IntPtr.Zero;
             data["m_MACLength"] = 0;
             data["m_MAC"] = IntPtr.Zero;
-            data["jid"] = "";
+            data["jid"] = server ? r.Jid : "";
             data["serverType"] = "";
             data["xmppSupport"] = false;
             data["xfOptions"] = 0;
@@ -576,15 +613,25 @@ namespace PeerMedia
             {
                 while (true)
                 {
-                    using (TcpClient client = m_RemoteListener.AcceptTcpClient())
-                    using (StreamReader reader = new StreamReader(client.GetStream()))
+                    // A connection that fails or is reset ends only that connection.
+                    try
                     {
-                        string line;
-                        while ((line = reader.ReadLine()) != null)
+                        using (TcpClient client = m_RemoteListener.AcceptTcpClient())
+                        using (StreamReader reader = new StreamReader(client.GetStream()))
                         {
-                            if (line.Trim().Length > 0)
-                                ReceiveRemoteCommand(line.Trim());
+                            string line;
+                            while ((line = reader.ReadLine()) != null)
+                            {
+                                if (line.Trim().Length > 0)
+                                    ReceiveRemoteCommand(line.Trim());
+                            }
                         }
+                    }
+                    catch (IOException)
+                    {
+                    }
+                    catch (SocketException)
+                    {
                     }
                 }
             });
@@ -594,7 +641,7 @@ namespace PeerMedia
         /// What the engine does when a receiver sends a remote command: calls that command's
         /// handlers from another thread with {Command: name}, every value a string.
         /// </summary>
-        public void ReceiveRemoteCommand(string name)
+        void ReceiveRemoteCommand(string name)
         {
             CommandHandler[] handlers;
             lock (m_Handlers)
@@ -648,8 +695,8 @@ namespace PeerMedia
 
         /// <summary>
         /// Posts the status under the caller's notification name from another thread. The LAN
-        /// domain connects at once; a server domain connects for a non-empty user and password
-        /// and reports an authentication error otherwise.
+        /// domain connects at once; a server domain connects for the account and password of the
+        /// settings file's [Server] section and reports an authentication error for any other.
         /// </summary>
         public void LoginDomain(string domain, string user, string pwd, string statusNotificationName)
         {
@@ -665,8 +712,11 @@ namespace PeerMedia
                     return;
                 }
                 PostDomainStatus(statusNotificationName, PMDomainStatus.PM_DomainStatus_Connecting, IntPtr.Zero);
-                if (!string.IsNullOrEmpty(user) && !string.IsNullOrEmpty(pwd))
+                // Loading the receivers reads the account too.
+                List<StandInReceiver> receivers = StandInReceiver.All;
+                if (!string.IsNullOrEmpty(user) && user == StandInReceiver.ServerAccount && pwd == StandInReceiver.ServerPassword)
                 {
+                    m_Belongings.m_ServerDomain = new IntPtr(2);
                     PostDomainStatus(statusNotificationName, PMDomainStatus.PM_DomainStatus_Connected, new IntPtr(2));
                 }
                 else
@@ -688,6 +738,8 @@ namespace PeerMedia
                 if (!m_StatusNames.TryGetValue(domain, out name))
                     return;
             }
+            if (domain != "LiveDomain_Lan")
+                m_Belongings.m_ServerDomain = IntPtr.Zero;
             EngineThread.Run(delegate
             {
                 PostDomainStatus(name, PMDomainStatus.PM_DomainStatus_Disconnecting, IntPtr.Zero);
@@ -725,8 +777,8 @@ namespace PeerMedia
 
         /// <summary>
         /// Starts a session with a receiver of the settings file: the capture-encoder checkpoint,
-        /// then about once a second the frames sent and the milliseconds they took, until
-        /// StopMedia. A session already running makes the player occupied.
+        /// then about once a second the frames captured and encoded and the milliseconds they
+        /// took, until StopMedia. A session already running makes the player occupied.
         /// </summary>
         public PMPlayerError PlayMedia(BelongingsRecordManaged record, string pbcName)
         {
@@ -752,22 +804,52 @@ namespace PeerMedia
             checkpoint["CHECKPOINT"] = PMCheckPointType.kCheckPoint_Stage_SRScreenCaptureEncoder_Start;
             EngineThread.Post("Notification_CheckPoints", checkpoint);
 
-            // Frames are paced at 30 a second; the report gives what was sent and how long it took.
-            Stopwatch clock = Stopwatch.StartNew();
-            int frames = 0;
-            while (!stop.WaitOne(33))
+            // Each frame is a capture of the primary screen encoded as JPEG, at most 30 a second;
+            // the report gives the frames finished and the milliseconds they really took.
+            Rectangle bounds = System.Windows.Forms.Screen.PrimaryScreen.Bounds;
+            using (Bitmap screen = new Bitmap(bounds.Width, bounds.Height))
+            using (Graphics graphics = Graphics.FromImage(screen))
+            using (MemoryStream jpeg = new MemoryStream())
             {
-                if (!m_Suspended)
-                    frames++;
-                if (clock.ElapsedMilliseconds >= 1000)
+                Stopwatch clock = Stopwatch.StartNew();
+                int frames = 0;
+                int wait = 0;
+                while (!stop.WaitOne(wait))
                 {
-                    Dictionary<string, object> fps = new Dictionary<string, object>();
-                    fps["FrameCount"] = frames;
-                    fps["TimeElasped"] = (uint)clock.ElapsedMilliseconds;
-                    clock.Restart();
-                    frames = 0;
-                    EngineThread.Post("Notification_FPS_Update", fps);
+                    long started = clock.ElapsedMilliseconds;
+                    if (!m_Suspended && EncodeFrame(bounds, screen, graphics, jpeg))
+                        frames++;
+                    // 34 ms a frame is 1000 / 30 rounded up, so never more than 30 a second.
+                    wait = (int)Math.Max(0, 34 - (clock.ElapsedMilliseconds - started));
+                    if (clock.ElapsedMilliseconds >= 1000)
+                    {
+                        Dictionary<string, object> fps = new Dictionary<string, object>();
+                        fps["FrameCount"] = frames;
+                        fps["TimeElasped"] = (uint)clock.ElapsedMilliseconds;
+                        clock.Restart();
+                        frames = 0;
+                        EngineThread.Post("Notification_FPS_Update", fps);
+                    }
                 }
+            }
+        }
+
+        /// <summary>
+        /// False when the screen cannot be read, as while the desktop is locked: that frame is not
+        /// finished.
+        /// </summary>
+        static bool EncodeFrame(Rectangle bounds, Bitmap screen, Graphics graphics, MemoryStream jpeg)
+        {
+            try
+            {
+                graphics.CopyFromScreen(bounds.Location, Point.Empty, bounds.Size);
+                jpeg.SetLength(0);
+                screen.Save(jpeg, ImageFormat.Jpeg);
+                return true;
+            }
+            catch (Win32Exception)
+            {
+                return false;
             }
         }
 
