@@ -48,14 +48,44 @@ public class TransportTests : IDisposable
         receiver.Start();
         using var discovery = new DiscoveryService();
         var found = new TaskCompletionSource<ReceiverInfo>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var dropped = false;
         discovery.ReceiversChanged += list =>
         {
             if (list.FirstOrDefault(r => r.Id == receiver.Id) is { } info) found.TrySetResult(info);
+            else if (found.Task.IsCompleted) dropped = true;
         };
+        // As the client does: the periodic probing and expiry, then the address typed in.
+        discovery.Start();
         discovery.AddManualProbe("127.0.0.1");
         var seen = await found.Task.WaitAsync(TimeSpan.FromSeconds(10));
         Assert.Equal(("卧室电视", receiver.ControlPort, false), (seen.Name, seen.Port, seen.Busy));
         Assert.True(IPAddress.IsLoopback(seen.Address));
+
+        // The receiver sends no heartbeat (and, where .ci/run isolates the network, hears no
+        // broadcast): only probing its address again keeps it listed past the 8 s expiry.
+        await Task.Delay(TimeSpan.FromSeconds(11));
+        Assert.False(dropped);
+    }
+
+    [Fact]
+    public async Task ADatagramWithAStringPortDoesNotStopDiscovery()
+    {
+        using var discovery = new DiscoveryService();
+        var id = Guid.NewGuid().ToString();
+        var found = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        discovery.ReceiversChanged += list =>
+        {
+            if (list.Any(r => r.Id == id)) found.TrySetResult();
+        };
+        discovery.AddManualProbe("127.0.0.1");
+        using var sender = new System.Net.Sockets.UdpClient();
+        var to = new IPEndPoint(IPAddress.Loopback, Protocol.AnnouncePort);
+        foreach (var port in new object[] { "48622", 48622 })
+        {
+            await sender.SendAsync(System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(new { type = "announce", id, name = "书房电视", port }), to);
+            await Task.Delay(200);
+        }
+        await found.Task.WaitAsync(TimeSpan.FromSeconds(10));
     }
 
     [Fact]

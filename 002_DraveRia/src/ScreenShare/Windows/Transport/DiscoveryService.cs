@@ -17,6 +17,8 @@ public sealed class DiscoveryService : IDisposable
     private static readonly byte[] Probe = JsonSerializer.SerializeToUtf8Bytes(new { type = "probe" });
     private readonly object _gate = new();
     private readonly Dictionary<string, ReceiverInfo> _receivers = new(StringComparer.Ordinal);
+    // Addresses probed by hand: receivers on other networks whose heartbeats do not reach us.
+    private readonly HashSet<IPAddress> _manual = [];
     private readonly CancellationTokenSource _stop = new();
     private UdpClient? _socket;
     private Timer? _timer;
@@ -38,9 +40,17 @@ public sealed class DiscoveryService : IDisposable
         }
     }
 
-    /// <summary>Sends the probe to one address; the answer arrives through ReceiversChanged.</summary>
+    /// <summary>
+    /// Sends the probe to one address, and again on every tick, so a receiver whose heartbeats
+    /// cannot reach us stays listed; the answer arrives through ReceiversChanged.
+    /// </summary>
     public void AddManualProbe(string ipv4)
-        => Send(EnsureListening(), IPAddress.Parse(ipv4));
+    {
+        var address = IPAddress.Parse(ipv4);
+        var socket = EnsureListening();
+        lock (_gate) _manual.Add(address);
+        Send(socket, address);
+    }
 
     private UdpClient EnsureListening()
     {
@@ -65,20 +75,24 @@ public sealed class DiscoveryService : IDisposable
         var socket = _socket;
         if (socket is null || _stop.IsCancellationRequested) return;
         IReadOnlyList<ReceiverInfo>? changed = null;
+        List<IPAddress> manual;
         lock (_gate)
         {
             var cutoff = DateTimeOffset.UtcNow - Expiry;
             var stale = _receivers.Values.Where(r => r.LastSeen < cutoff).Select(r => r.Id).ToList();
             foreach (var id in stale) _receivers.Remove(id);
             if (stale.Count > 0) changed = _receivers.Values.ToList();
+            manual = _manual.ToList();
         }
         if (changed is not null) ReceiversChanged?.Invoke(changed);
         // Directed broadcasts reach receivers on every local network, also where the limited
         // broadcast is routed out of one interface only.
-        foreach (var address in LocalBroadcastAddresses())
+        foreach (var address in LocalBroadcastAddresses().Concat(manual))
         {
             try { Send(socket, address); }
             catch (SocketException) { }
+            // Dispose does not wait for a running tick: one that meets the closed socket ends.
+            catch (ObjectDisposedException) { return; }
         }
     }
 
@@ -115,6 +129,11 @@ public sealed class DiscoveryService : IDisposable
             IReadOnlyList<ReceiverInfo> list;
             lock (_gate)
             {
+                // A receiver heard on two addresses (heartbeats from one, probe answers from
+                // another) keeps the address it has while its entry is fresh, so a stream to it
+                // is not restarted; only the rest is refreshed.
+                if (_receivers.TryGetValue(receiver.Id, out var known) && known.LastSeen >= DateTimeOffset.UtcNow - Expiry)
+                    receiver = receiver with { Address = known.Address };
                 _receivers[receiver.Id] = receiver;
                 list = _receivers.Values.ToList();
             }
@@ -143,7 +162,9 @@ public sealed class DiscoveryService : IDisposable
             var busy = root.TryGetProperty("busy", out var busyElement) && busyElement.ValueKind == JsonValueKind.True;
             return new ReceiverInfo(id.ToString(), name, datagram.RemoteEndPoint.Address, portNumber, busy, DateTimeOffset.UtcNow);
         }
-        catch (JsonException)
+        // A non-number port or a string that is not valid UTF-8 throws InvalidOperationException:
+        // like any other datagram that is not an announcement, it is skipped.
+        catch (Exception e) when (e is JsonException or InvalidOperationException)
         {
             return null;
         }

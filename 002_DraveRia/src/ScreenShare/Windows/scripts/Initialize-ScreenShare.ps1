@@ -147,11 +147,20 @@ function Install-DriverDevice($inf) {
     return $reboot
 }
 
+# Existing modes are kept: the file is first copied to a backup beside it, its lines (the count
+# line first, as the driver reads it) stay, and only the required modes it lacks are added.
 function Set-Modes {
     $folder = Split-Path -Parent $ModesFile
     New-Item -ItemType Directory -Force -Path $folder | Out-Null
-    $lines = @('1') + $RequiredModes
-    [IO.File]::WriteAllLines($ModesFile, [string[]]$lines)
+    $lines = @()
+    if (Test-Path -LiteralPath $ModesFile) {
+        Copy-Item -LiteralPath $ModesFile -Destination "$ModesFile.bak" -Force
+        $lines = @(Get-Content -LiteralPath $ModesFile)
+    }
+    if ($lines.Count -eq 0) { $lines = @('1') }
+    $present = @($lines | ForEach-Object { $_ -replace '\s', '' })
+    $missing = @($RequiredModes | Where-Object { $present -notcontains ($_ -replace '\s', '') })
+    [IO.File]::WriteAllLines($ModesFile, [string[]]($lines + $missing))
 }
 
 function Set-Firewall {
