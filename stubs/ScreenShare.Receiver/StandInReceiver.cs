@@ -46,7 +46,7 @@ public sealed class StandInReceiver : IDisposable
     public string Pin { get; } = RandomNumberGenerator.GetInt32(0, 1_000_000).ToString("D6");
     public int ControlPort { get; private set; }
     public long BytesReceived => Interlocked.Read(ref _bytesReceived);
-    public bool Busy => !_streams.IsEmpty;
+    private bool Busy => !_streams.IsEmpty;
 
     public event Action<string>? Log;
 

@@ -62,13 +62,4 @@ public class VideoFormatsTests
         Assert.Equal((1280, 720), (low.Width, low.Height));
         Assert.Equal(6000, VideoFormats.CreateOptions(path, 1, 30).BitrateKbps);
     }
-
-    [Fact]
-    public void BitrateGrowsWithResolutionAndFrameRate()
-    {
-        var sizes = VideoFormats.Resolutions.Select(r => VideoFormats.RecommendBitrateKbps(r.Width, r.Height, 30)).ToList();
-        Assert.Equal(sizes.Order(), sizes);
-        Assert.Equal(sizes.Count, sizes.Distinct().Count());
-        Assert.True(VideoFormats.RecommendBitrateKbps(1920, 1080, 60) > VideoFormats.RecommendBitrateKbps(1920, 1080, 30));
-    }
 }

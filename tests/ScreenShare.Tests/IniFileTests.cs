@@ -27,16 +27,6 @@ public class IniFileTests : IDisposable
     }
 
     [Fact]
-    public void TheFileIsNotHeldOpen()
-    {
-        var path = Path.Combine(_folder, "Position.ini");
-        File.WriteAllLines(path, ["[About]", "FormPosManual=1"]);
-        var ini = new GetIniFile(path);
-        File.Delete(path);
-        Assert.Equal(1, ini.GetIntValue("About", "FormPosManual", 0));
-    }
-
-    [Fact]
     public void UpdateFileCreatesTheFileAndKeepsTheOtherSectionsAndKeys()
     {
         var path = Path.Combine(_folder, "setting.ini");

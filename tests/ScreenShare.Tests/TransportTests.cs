@@ -117,8 +117,11 @@ public class TransportTests : IDisposable
         Assert.Equal(update, await prepared.Task.WaitAsync(TimeSpan.FromSeconds(10)));
         var before = _receiver.BytesReceived;
         await WaitUntil(() => _receiver.BytesReceived > before);
-        // A completed channel is normal and does not end the session.
+        // A completed channel is normal: the same session keeps sending and does not end.
         updates.Writer.Complete();
+        await Task.Delay(200);
+        var afterComplete = _receiver.BytesReceived;
+        await WaitUntil(() => _receiver.BytesReceived > afterComplete);
         Assert.False(run.IsCompleted);
 
         await _receiver.EndStreamsAsync();
