@@ -187,24 +187,18 @@ namespace PeerMedia
                     current = new StandInReceiver();
                     list.Add(current);
                 }
-                else if (current == null && section == "[Engine]" && line.StartsWith("RemoteCommandPort="))
-                {
-                    int.TryParse(line.Substring(eq + 1), out RemoteCommandPort);
-                }
-                else if (current == null && section == "[Server]" && line.StartsWith("Account="))
-                {
-                    ServerAccount = line.Substring(eq + 1).Trim();
-                }
-                else if (current == null && section == "[Server]" && line.StartsWith("Password="))
-                {
-                    ServerPassword = line.Substring(eq + 1).Trim();
-                }
-                else if (current != null && eq > 0 && !line.StartsWith(";"))
+                else if (eq > 0 && !line.StartsWith(";"))
                 {
                     string key = line.Substring(0, eq).Trim();
                     string value = line.Substring(eq + 1).Trim();
                     int number;
-                    if (key == "Name") current.Name = value;
+                    if (current == null)
+                    {
+                        if (section == "[Engine]" && key == "RemoteCommandPort") int.TryParse(value, out RemoteCommandPort);
+                        else if (section == "[Server]" && key == "Account") ServerAccount = value;
+                        else if (section == "[Server]" && key == "Password") ServerPassword = value;
+                    }
+                    else if (key == "Name") current.Name = value;
                     else if (key == "Address") current.Address = value;
                     else if (key == "LoginCode") current.LoginCode = value;
                     else if (key == "Jid") current.Jid = value;
@@ -694,6 +688,11 @@ namespace PeerMedia
         }
 
         /// <summary>
+        /// The domain that both programs log in to at start; any other is the server domain.
+        /// </summary>
+        const string LanDomain = "LiveDomain_Lan";
+
+        /// <summary>
         /// Posts the status under the caller's notification name from another thread. The LAN
         /// domain connects at once; a server domain connects for the account and password of the
         /// settings file's [Server] section and reports an authentication error for any other.
@@ -701,7 +700,7 @@ namespace PeerMedia
         public void LoginDomain(string domain, string user, string pwd, string statusNotificationName)
         {
             Log("LoginDomain " + domain);
-            bool lan = domain == "LiveDomain_Lan";
+            bool lan = domain == LanDomain;
             lock (m_Lock)
                 m_StatusNames[domain] = statusNotificationName;
             EngineThread.Run(delegate
@@ -717,7 +716,7 @@ namespace PeerMedia
                 if (!string.IsNullOrEmpty(user) && user == StandInReceiver.ServerAccount && pwd == StandInReceiver.ServerPassword)
                 {
                     m_Belongings.m_ServerDomain = new IntPtr(2);
-                    PostDomainStatus(statusNotificationName, PMDomainStatus.PM_DomainStatus_Connected, new IntPtr(2));
+                    PostDomainStatus(statusNotificationName, PMDomainStatus.PM_DomainStatus_Connected, m_Belongings.m_ServerDomain);
                 }
                 else
                 {
@@ -738,7 +737,7 @@ namespace PeerMedia
                 if (!m_StatusNames.TryGetValue(domain, out name))
                     return;
             }
-            if (domain != "LiveDomain_Lan")
+            if (domain != LanDomain)
                 m_Belongings.m_ServerDomain = IntPtr.Zero;
             EngineThread.Run(delegate
             {
