@@ -4,7 +4,8 @@
 // call the two programs make, from the receivers and the server account listed in
 // PMPlayerStandIn.ini beside this DLL, with the notifications, replies and threads the programs
 // wait for. A playing session captures the primary screen and encodes it as JPEG into memory, at
-// most 30 frames a second, so the frame rate it reports is what this machine achieves.
+// most 60 frames a second (a screen's refresh rate), so the frame rate it reports is what this
+// machine achieves up to that pace.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -803,7 +804,7 @@ namespace PeerMedia
             checkpoint["CHECKPOINT"] = PMCheckPointType.kCheckPoint_Stage_SRScreenCaptureEncoder_Start;
             EngineThread.Post("Notification_CheckPoints", checkpoint);
 
-            // Each frame is a capture of the primary screen encoded as JPEG, at most 30 a second;
+            // Each frame is a capture of the primary screen encoded as JPEG, at most 60 a second;
             // the report gives the frames finished and the milliseconds they really took.
             Rectangle bounds = System.Windows.Forms.Screen.PrimaryScreen.Bounds;
             using (Bitmap screen = new Bitmap(bounds.Width, bounds.Height))
@@ -818,8 +819,8 @@ namespace PeerMedia
                     long started = clock.ElapsedMilliseconds;
                     if (!m_Suspended && EncodeFrame(bounds, screen, graphics, jpeg))
                         frames++;
-                    // 34 ms a frame is 1000 / 30 rounded up, so never more than 30 a second.
-                    wait = (int)Math.Max(0, 34 - (clock.ElapsedMilliseconds - started));
+                    // 17 ms a frame is 1000 / 60 rounded up, so never more than 60 a second.
+                    wait = (int)Math.Max(0, 17 - (clock.ElapsedMilliseconds - started));
                     if (clock.ElapsedMilliseconds >= 1000)
                     {
                         Dictionary<string, object> fps = new Dictionary<string, object>();
