@@ -284,9 +284,10 @@ namespace PMPlayerWPF
         {
             StringBuilder SearchPrcocessPrefix = new StringBuilder();
             SearchPrcocessPrefix.Append("select * from Win32_Process where ProcessID = ").Append(serverProcess.Id.ToString());
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher(SearchPrcocessPrefix.ToString());
             int percentProcessorTime = 0;
-            foreach (ManagementObject obj in searcher.Get())
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(SearchPrcocessPrefix.ToString()))
+            using (ManagementObjectCollection results = searcher.Get())
+            foreach (ManagementObject obj in results)
             {
                 secondSample = System.DateTime.Now;
                 obj.Get();
@@ -312,8 +313,9 @@ namespace PMPlayerWPF
 
             // If several rows come back, the last row's value wins. If none come back, the result
             // is just "MB".
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher("select * from Win32_PerfFormattedData_PerfOS_Memory");
-            foreach (ManagementObject obj in searcher.Get())
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("select * from Win32_PerfFormattedData_PerfOS_Memory"))
+            using (ManagementObjectCollection results = searcher.Get())
+            foreach (ManagementObject obj in results)
             {
                 var temp = obj["AvailableMBytes"];
                 availableRam = temp.ToString();
@@ -411,7 +413,7 @@ namespace PMPlayerWPF
             return false;
         }
 
-        bool m_bDataReceived = false;
+        volatile bool m_bDataReceived = false;
         private void BtnStart_Click(object sender, RoutedEventArgs e)
         {
             Boolean bCheck = CheckProcessExist();
@@ -434,17 +436,34 @@ namespace PMPlayerWPF
                 pBelongRecord.DomainHandle = m_LanDomainHandle;
                 //Launch
                 PMPlayerError playErr = PMPlayerError.kError_ResourceBusy;
-                // PlayMedia is retried with no delay or limit until it succeeds. The UI thread
-                // does not return until then.
-                while (playErr != PMPlayerError.kError_Success)
+                // PlayMedia is retried every 100 ms, for up to ten seconds while the server
+                // starts; if it still fails, the test does not start.
+                int iTries = 0;
+                while (playErr != PMPlayerError.kError_Success && iTries++ < 100)
                 {
                     playErr =m_pPMPlayer.PlayMedia(pBelongRecord);
+                    if (playErr != PMPlayerError.kError_Success)
+                        Thread.Sleep(100);
                 }
-                // This busy-waits on the UI thread until OnCheckPoint sets m_bDataReceived from
-                // the notification thread. The field is not volatile.
-                while (!m_bDataReceived)
+                if (playErr != PMPlayerError.kError_Success)
+                {
+                    MessageBox.Show("Self test could not start: " + playErr.ToString());
+                    return;
+                }
+                // Waits on the UI thread, for up to ten seconds, until OnCheckPoint sets
+                // m_bDataReceived from the notification thread; without it the media stops and
+                // the test does not start.
+                DateTime waitEnd = DateTime.Now.AddSeconds(10);
+                while (!m_bDataReceived && DateTime.Now < waitEnd)
                 {
                     Console.WriteLine("wait for data");
+                    Thread.Sleep(10);
+                }
+                if (!m_bDataReceived)
+                {
+                    m_pPMPlayer.StopMedia();
+                    MessageBox.Show("Self test could not start: no data from the screen capture.");
+                    return;
                 }
                 BtnStart.Content = "Testing...";
                 BtnStart.IsEnabled = false;
@@ -497,6 +516,8 @@ namespace PMPlayerWPF
             BitmapImage bi = new BitmapImage();
             // BitmapImage.UriSource must be in a BeginInit/EndInit block
             bi.BeginInit();
+            // The image names are relative to the program's folder, not the current one.
+            bi.BaseUri = new Uri(System.AppDomain.CurrentDomain.BaseDirectory);
             // Rating bands for the average FPS: 30 and up gives 100, 25–29 gives 80, 20–24 gives
             // 60, 15–19 gives 40, and anything lower gives 20.
             if (m_AvgFps >= 30)
