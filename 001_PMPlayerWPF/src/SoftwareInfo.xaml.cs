@@ -38,15 +38,15 @@ namespace PMPlayerWPF
                 this.lbScreenShareVer.Content = infoIniFile.GetStrValue("Information", "Version", "");
                 infoIniFile.Dispose();
             }
-            // Relative names resolve against the current directory, not the startup folder; a
+            // The DLLs are read from the startup folder, whatever the current directory is; a
             // missing DLL throws here and the window is not created.
-            FileVersionInfo fvi = FileVersionInfo.GetVersionInfo("PMPlayerExport.dll");
+            FileVersionInfo fvi = FileVersionInfo.GetVersionInfo(System.Windows.Forms.Application.StartupPath + "\\PMPlayerExport.dll");
             // Some version resources use commas as separators, e.g. "1, 2, 0, 5" becomes "1. 2. 0.
             // 5".
             this.lbExportDllVer.Content = fvi.FileVersion.Replace(',', '.');
-            fvi = FileVersionInfo.GetVersionInfo("PMPlayerManaged.dll");
+            fvi = FileVersionInfo.GetVersionInfo(System.Windows.Forms.Application.StartupPath + "\\PMPlayerManaged.dll");
             this.lbManagedDllVer.Content = fvi.FileVersion.Replace(',', '.');
-            fvi = FileVersionInfo.GetVersionInfo("DXGIDuplicator.dll");
+            fvi = FileVersionInfo.GetVersionInfo(System.Windows.Forms.Application.StartupPath + "\\DXGIDuplicator.dll");
             this.lbDXGIDupDllVer.Content = fvi.FileVersion.Replace(',', '.');
             
         }
