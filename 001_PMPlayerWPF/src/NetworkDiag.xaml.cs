@@ -27,8 +27,8 @@ namespace PMPlayerWPF
         bool bUsingTelnet = true;
         public bool bIsConnected = false;
         /// <summary>
-        /// Static, so every instance shares one timer; each run replaces the previous one without
-        /// stopping it.
+        /// Static, so every instance shares one timer; each run stops the previous one before
+        /// replacing it.
         /// </summary>
         static System.Timers.Timer aTimer;
         int iTestTime = 0;
@@ -169,10 +169,8 @@ namespace PMPlayerWPF
                     bIsConnected = false;
                     btnConnect.Content = "Connect to device";
                     txtResults.Text += System.Environment.NewLine + err.Message;
-                    // Close is only reached when the socket connected; a failed Connect leaves the
-                    // client unclosed.
-                    if (oClient.Connected)
-                        oClient.Close();
+                    // The client is closed whether or not Connect succeeded.
+                    oClient.Close();
                 }
             }
             else
@@ -189,8 +187,8 @@ namespace PMPlayerWPF
         }
         /// <summary>
         /// Reads until the trimmed text of one read ends with msg, or until second seconds have
-        /// passed, returning everything read. Each read blocks, so the deadline is only checked
-        /// between reads.
+        /// passed, returning everything read. The deadline is checked between reads, and each read
+        /// waits at most three seconds for data.
         /// </summary>
         string recvDataWaitWord(string msg, int second)
         {
@@ -214,13 +212,17 @@ namespace PMPlayerWPF
             return sb.ToString();
         }
         /// <summary>
-        /// Blocks until at least one byte arrives, then keeps reading while more is already
-        /// buffered; a closed connection yields an empty string.
+        /// Waits up to three seconds for the first byte, then keeps reading while more is already
+        /// buffered; nothing in that time, or a closed connection, yields an empty string.
         /// </summary>
         private string read(NetworkStream ns)
         {
             StringBuilder sb = new StringBuilder();
-            if (ns.CanRead)
+            // Polling keeps a device that has nothing more to send from hanging the window.
+            DateTime expireTime = DateTime.Now.AddSeconds(3);
+            while (ns.CanRead && !ns.DataAvailable && DateTime.Now < expireTime)
+                Thread.Sleep(10);
+            if (ns.CanRead && ns.DataAvailable)
             {
                 byte[] readBuffer = new byte[1024];
                 // Incoming message may be larger than the buffer size.
@@ -284,8 +286,10 @@ namespace PMPlayerWPF
         /// </summary>
         private bool initIperf()
         {
-            // Only empty and "0" are rejected; non-numeric text makes Convert.ToInt32 throw below.
-            if (tbTestTime.Text == "0" || tbTestTime.Text == "")
+            // Anything but a whole number of seconds above zero is rejected, so Convert.ToInt32
+            // below always reads it.
+            int iTime;
+            if (!int.TryParse(tbTestTime.Text, out iTime) || iTime <= 0)
             {
                 MessageBox.Show("Please specify total test time");
                 return false;
@@ -308,6 +312,10 @@ namespace PMPlayerWPF
                         this.btnEnableIperfServer.IsEnabled = false;
                     }
                     this.iTestTime = Convert.ToInt32(tbTestTime.Text);
+                    // A run that ended early leaves its countdown ticking; it stops here so only
+                    // this run's timer counts.
+                    if (aTimer != null)
+                        aTimer.Stop();
                     // The constructor interval is overwritten next; the timer ticks every second,
                     // not once for the whole test.
                     aTimer = new System.Timers.Timer(this.iTestTime * 1000);
@@ -365,11 +373,21 @@ namespace PMPlayerWPF
         /// </summary>
         private void execIperf(Object objStartInfo)
         {
-            this.IperfClient = Process.Start((ProcessStartInfo)objStartInfo);
-            string output = string.Empty;
-            output = this.IperfClient.StandardOutput.ReadToEnd();
-            this.Dispatcher.Invoke(new System.Action(() => { txtResults.Text += output; }));
-            this.IperfClient.WaitForExit();
+            try
+            {
+                this.IperfClient = Process.Start((ProcessStartInfo)objStartInfo);
+                string output = string.Empty;
+                output = this.IperfClient.StandardOutput.ReadToEnd();
+                this.Dispatcher.Invoke(new System.Action(() => { txtResults.Text += output; }));
+                this.IperfClient.WaitForExit();
+            }
+            catch (System.ComponentModel.Win32Exception err)
+            {
+                // A file that is not a program does not start: the countdown stops, the error is
+                // shown in place of the output and the buttons come back as after a run.
+                aTimer.Stop();
+                this.Dispatcher.Invoke(new System.Action(() => { txtResults.Text += err.Message; }));
+            }
             this.Dispatcher.Invoke(new System.Action(() => { btnRunIperfClient.IsEnabled = true; }));
             if (!bUsingTelnet)
             {
