@@ -54,11 +54,12 @@ namespace PMPlayerWPF
             {
                 
                 MutexSecurity mSec = new MutexSecurity();
-                // initiallyOwned true makes this thread the owner; between OpenExisting failing
-                // and this call another instance may create it too, and both could continue.
-                m = new Mutex(true, "QuaveRiaStreamerClient_REC");
-                
-                
+                // initiallyOwned true makes this thread the owner; if another instance created it
+                // between OpenExisting failing and this call, createdNew comes back false and this
+                // copy exits.
+                m = new Mutex(true, "QuaveRiaStreamerClient_REC", out createdNew);
+                if (!createdNew)
+                    Environment.Exit(0);
             }
             else
             {
@@ -125,10 +126,10 @@ namespace PMPlayerWPF
             {
                 NetworkDiagSF.SendCommand(false);
             }
-            if (GmailSettingSF.serverProcess != null)
+            // A server that has already exited is not killed, since Kill would throw and Exit
+            // below would not be reached.
+            if (GmailSettingSF.serverProcess != null && !GmailSettingSF.serverProcess.HasExited)
             {
-                // Kill throws if that process has already exited, and then Exit below is not
-                // reached.
                 GmailSettingSF.serverProcess.Kill();
             }
             Environment.Exit(0);
@@ -151,7 +152,7 @@ namespace PMPlayerWPF
             {
                 NetworkDiagSF.SendCommand(false);
             }
-            if (GmailSettingSF.serverProcess != null)
+            if (GmailSettingSF.serverProcess != null && !GmailSettingSF.serverProcess.HasExited)
             {
                 GmailSettingSF.serverProcess.Kill();
             }
