@@ -40,7 +40,7 @@ namespace DraveRia
         /// <summary>
         /// Created on each Basic apply and signalled by OnReturnSetUSBBackChannel. An
         /// AutoResetEvent resets itself after releasing one waiter, so each WaitOne in
-        /// btnBasicApply_Click needs its own signal.
+        /// btnBasicApply_Click needs its own signal, or gives up after five seconds.
         /// </summary>
         private AutoResetEvent auto;
         private Object MFXObserverHandle = null;
@@ -295,11 +295,15 @@ namespace DraveRia
         /// <summary>
         /// Posts the Encoder Options tab as one "PM_VS_VideoEncoder_OptionSet_PMPlayer"
         /// notification and saves each choice to InitWindow.MainPanel. A combo box left at None or
-        /// an empty text box adds no key and no flag bit. An empty box also leaves its stored value
-        /// as it was.
+        /// an empty text box adds no key and no flag bit. An empty box also stores -1, unset.
         /// </summary>
         private void btnEncoderOptionsApply_Click(object sender, RoutedEventArgs e)
         {
+            if (!CheckNumberBoxes(false, tbBitRate, tbQP, tbVBVMaxRate, tbVBVBufferSize, tbIntraRefresh, tbDeblocking, tbThread)
+                || !CheckNumberBoxes(true, tbIpratio, tbPbratio, tbCRF))
+            {
+                return;
+            }
             Dictionary<string, object> eventObject_Notification = new Dictionary<string, object>();
             // Bit mask naming which option keys are present: 0x1 rate control, 0x2 bit rate, 0x4
             // QP, 0x8 IP ratio, 0x10 PB ratio, 0x20 CRF, 0x40 VBV buffer, 0x80 VBV max rate, 0x100
@@ -424,20 +428,26 @@ namespace DraveRia
                 }
             }
             #endregion
-            // Convert.ToInt32 throws FormatException on text that is not an integer and
-            // OverflowException beyond the Int32 range. Either one stops the method before
-            // anything is posted, while the indices and values already stored above stay changed.
+            // CheckNumberBoxes has made sure that every box below is empty or converts.
             if (tbBitRate.Text != "")
             {
                 nFlags |= 0x2;
                 eventObject_Notification.Add("PM_VS_VideoEncoder_Option_BitRate", Convert.ToInt32(tbBitRate.Text));
                 InitWindow.MainPanel.iBitRate = Convert.ToInt32(tbBitRate.Text);
             }
+            else
+            {
+                InitWindow.MainPanel.iBitRate = -1;
+            }
             if (tbQP.Text != "")
             {
                 nFlags |= 0x4;
                 eventObject_Notification.Add("PM_VS_VideoEncoder_Option_QP", Convert.ToInt32(tbQP.Text));
                 InitWindow.MainPanel.iQP = Convert.ToInt32(tbQP.Text);
+            }
+            else
+            {
+                InitWindow.MainPanel.iQP = -1;
             }
             if (tbIpratio.Text != "")
             {
@@ -447,11 +457,19 @@ namespace DraveRia
                 eventObject_Notification.Add("PM_VS_VideoEncoder_Option_ip_factor", Convert.ToSingle(tbIpratio.Text));
                 InitWindow.MainPanel.fIpratio = Convert.ToSingle(tbIpratio.Text);
             }
+            else
+            {
+                InitWindow.MainPanel.fIpratio = -1;
+            }
             if (tbPbratio.Text != "")
             {
                 nFlags |= 0x10;
                 eventObject_Notification.Add("PM_VS_VideoEncoder_Option_pb_factor", Convert.ToSingle(tbPbratio.Text));
                 InitWindow.MainPanel.fPbratio = Convert.ToSingle(tbPbratio.Text);
+            }
+            else
+            {
+                InitWindow.MainPanel.fPbratio = -1;
             }
             if (tbVBVMaxRate.Text != "")
             {
@@ -459,11 +477,19 @@ namespace DraveRia
                 eventObject_Notification.Add("PM_VS_VideoEncoder_Option_vbv_max_bitrate", Convert.ToInt32(tbVBVMaxRate.Text));
                 InitWindow.MainPanel.iVBVMaxRate = Convert.ToInt32(tbVBVMaxRate.Text);
             }
+            else
+            {
+                InitWindow.MainPanel.iVBVMaxRate = -1;
+            }
             if (tbVBVBufferSize.Text != "")
             {
                 nFlags |= 0x40;
                 eventObject_Notification.Add("PM_VS_VideoEncoder_Option_vbv_buffer_size", Convert.ToInt32(tbVBVBufferSize.Text));
                 InitWindow.MainPanel.iVBVBufferSize = Convert.ToInt32(tbVBVBufferSize.Text);
+            }
+            else
+            {
+                InitWindow.MainPanel.iVBVBufferSize = -1;
             }
             if (tbCRF.Text != "")
             {
@@ -471,11 +497,19 @@ namespace DraveRia
                 eventObject_Notification.Add("PM_VS_VideoEncoder_Option_rf_constant", Convert.ToSingle(tbCRF.Text));
                 InitWindow.MainPanel.fCRF = Convert.ToSingle(tbCRF.Text);
             }
+            else
+            {
+                InitWindow.MainPanel.fCRF = -1;
+            }
             if (tbIntraRefresh.Text != "")
             {
                 nFlags |= 0x100;
                 eventObject_Notification.Add("PM_VS_VideoEncoder_Option_intra_refresh", Convert.ToInt32(tbIntraRefresh.Text));
                 InitWindow.MainPanel.iIntraRefresh = Convert.ToInt32(tbIntraRefresh.Text);
+            }
+            else
+            {
+                InitWindow.MainPanel.iIntraRefresh = -1;
             }
             if (tbDeblocking.Text != "")
             {
@@ -483,11 +517,19 @@ namespace DraveRia
                 eventObject_Notification.Add("PM_VS_VideoEncoder_Option_deblocking", Convert.ToInt32(tbDeblocking.Text));
                 InitWindow.MainPanel.iDeblocking = Convert.ToInt32(tbDeblocking.Text);
             }
+            else
+            {
+                InitWindow.MainPanel.iDeblocking = -1;
+            }
             if (tbThread.Text != "")
             {
                 nFlags |= 0x800;
                 eventObject_Notification.Add("PM_VS_VideoEncoder_Option_nThread", Convert.ToInt32(tbThread.Text));
                 InitWindow.MainPanel.iThreadNum = Convert.ToInt32(tbThread.Text);
+            }
+            else
+            {
+                InitWindow.MainPanel.iThreadNum = -1;
             }
             InitWindow.MainPanel.iUseSlicedThreadIdx = cbUseSlicedThread.SelectedIndex;
             #region SliceThread selection
@@ -557,8 +599,9 @@ namespace DraveRia
             Dictionary<string, object> ConfigArg = new Dictionary<string, object>();
             ConfigArg["Enable"] = InitWindow.MainPanel.m_bUSBBackChannelEnable;
             GmailSetting.m_pCommandManager.IssueAuthorizedCommand(InitWindow.MainPanel.Record, "USBBackChannelEnable", ConfigArg, OnReturnSetUSBBackChannel);
-            // Blocks the calling thread until OnReturnSetUSBBackChannel signals auto.
-            auto.WaitOne();
+            // Blocks the calling thread until OnReturnSetUSBBackChannel signals auto, for five
+            // seconds at most, so a slow or missing reply cannot freeze the window.
+            auto.WaitOne(5000);
 
             Arg = new Dictionary<string, object>();
 
@@ -580,7 +623,7 @@ namespace DraveRia
             ConfigArg["Enable"] = InitWindow.MainPanel.m_bRemoteCursorEnable;
             // Reuses OnReturnSetUSBBackChannel as the reply handler; it only signals auto.
             GmailSetting.m_pCommandManager.IssueAuthorizedCommand(InitWindow.MainPanel.Record, "RemoteCursorEnable", ConfigArg, OnReturnSetUSBBackChannel);
-            auto.WaitOne();
+            auto.WaitOne(5000);
 
             // Auto save and scale-down are only stored on MainPanel; nothing is posted for them
             // here.
@@ -608,7 +651,7 @@ namespace DraveRia
 
         /// <summary>
         /// Reply handler for both agent commands. The reply contents are ignored, and its only
-        /// effect is to release the pending WaitOne.
+        /// effect is to release the pending WaitOne (or the next one, when it comes late).
         /// </summary>
         void OnReturnSetUSBBackChannel(Dictionary<string, object> InData, Dictionary<string, object> OutData)
         {
@@ -674,8 +717,8 @@ namespace DraveRia
             }
             g_NotificationManager.PostNotification(DESKTOP_WIN_OPTIONS_DISABLE_AERO, Arg);
 
-            // An empty box posts nothing and resets the cap to -1. A non-integer throws after the
-            // encoder and Aero notifications have already been posted.
+            // An empty box posts nothing and resets the cap to -1. btnAdvancedApply_Click has
+            // already refused a box that is not a whole number.
             if (tbFPS.Text != "")
             {
                 Arg = new Dictionary<string, object>();
@@ -769,11 +812,15 @@ namespace DraveRia
         }
 
         /// <summary>
-        /// Applies the three sections in order. An exception from a non-numeric box in an earlier
-        /// section leaves the later sections unposted and the window open.
+        /// Applies the three sections in order, once every number box is empty or holds a whole
+        /// number; otherwise nothing is applied and the window stays open.
         /// </summary>
         private void btnAdvancedApply_Click(object sender, RoutedEventArgs e)
         {
+            if (!CheckNumberBoxes(false, tbFPS, tbEO_BitRate))
+            {
+                return;
+            }
             PerformanceSettingApply();
             EncoderOptionApply();
 
@@ -807,8 +854,29 @@ namespace DraveRia
         }
 
         /// <summary>
+        /// True when each box is empty or holds a number that Convert reads back, a float when
+        /// bFloat and a whole number otherwise. If not, a message asks for a number and Apply
+        /// stores and posts nothing.
+        /// </summary>
+        private bool CheckNumberBoxes(bool bFloat, params TextBox[] boxes)
+        {
+            int iValue;
+            float fValue;
+            foreach (TextBox box in boxes)
+            {
+                if (box.Text != "" && !(bFloat ? float.TryParse(box.Text, out fValue) : int.TryParse(box.Text, out iValue)))
+                {
+                    MessageBox.Show(InitWindow.MainPanel.GetLanuageString("NumberError", "Please enter a number."), "", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                    return false;
+                }
+            }
+            return true;
+        }
+
+        /// <summary>
         /// SelectionChanged is a bubbling routed event, so combo boxes inside the tabs raise it
-        /// here too. The body runs whenever the Basic tab is the current one at that moment.
+        /// here too. The body runs whenever the Basic tab is the current one at that moment, and
+        /// the observer is added only the first time.
         /// </summary>
         private void tc_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
@@ -820,10 +888,10 @@ namespace DraveRia
                 // Starts false so the cast below has a value to read if GetProperty does not fill
                 // it.
                 Object HasMFX264 = false;
-                if (g_PropertyManager.GetProperty(strPropertyName_HasMFX264, ref HasMFX264))
+                if (g_PropertyManager.GetProperty(strPropertyName_HasMFX264, ref HasMFX264) && MFXObserverHandle == null)
                 {
-                    // Registered only when the property is found; OnMFXPropertyChanged can later
-                    // unlock the hardware encoder controls.
+                    // Registered once per window, and only when the property is found;
+                    // OnMFXPropertyChanged can later unlock the hardware encoder controls.
                     MFXObserverHandle = g_PropertyManager.AddObserver(strPropertyName_HasMFX264, OnMFXPropertyChanged);
                 }
                 if ((bool)HasMFX264 == false)
