@@ -272,6 +272,8 @@ namespace DraveRia
             }
 
             RestoreSetting();
+            // A restored mirror-extended mode is checked against the monitors present now.
+            CheckMonitors();
         }
 
         /// <summary>
@@ -322,7 +324,9 @@ namespace DraveRia
             if (isPlayStreaming)
             {
                 int iScreenWidth, iScreenHeight;
-                if (m_bMirrorMainDisplay)
+                // With the second monitor gone, the main display is measured; CheckMonitors below
+                // then switches mirroring back to it.
+                if (m_bMirrorMainDisplay || System.Windows.Forms.Screen.AllScreens.Length < 2)
                 {
                     iScreenWidth = System.Windows.Forms.SystemInformation.PrimaryMonitorSize.Width;
                     iScreenHeight = System.Windows.Forms.SystemInformation.PrimaryMonitorSize.Height;
