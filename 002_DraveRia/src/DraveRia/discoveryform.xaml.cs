@@ -282,15 +282,16 @@ namespace DraveRia
                     // set USB back channel.
                     theDataIn["Enable"] = InitWindow.MainPanel.m_bUSBBackChannelEnable;
                     GmailSetting.m_pCommandManager.IssueAuthorizedCommand(InitWindow.MainPanel.Record, "USBBackChannelEnable", theDataIn, new PeerMedia.CommandHandler(OnReturnSetUSBBackChannel));
-                    // WaitOne has no timeout here and blocks the UI thread until the command's
-                    // reply arrives. The remote cursor command is issued only after the USB reply.
-                    auto.WaitOne();
+                    // WaitOne blocks the UI thread until the command's reply arrives, for five
+                    // seconds at most. The remote cursor command is issued only after the USB
+                    // reply or that wait.
+                    auto.WaitOne(5000);
                     // set Remote cursor.
                     theDataIn = new Dictionary<string, object>();
                     theDataIn["Enable"] = InitWindow.MainPanel.m_bRemoteCursorEnable;
                     // This reuses the USB handler, which only releases the wait.
                     GmailSetting.m_pCommandManager.IssueAuthorizedCommand(InitWindow.MainPanel.Record, "RemoteCursorEnable", theDataIn, new PeerMedia.CommandHandler(OnReturnSetUSBBackChannel));
-                    auto.WaitOne();
+                    auto.WaitOne(5000);
                     
                     InitWindow.MainPanel.m_loginCode = tbLoginCode.Text;
                     InitWindow.MainPanel.Show();
