@@ -132,6 +132,7 @@ namespace DraveRia
             {
                 // A missing value reads as false, so the box starts unchecked on first run.
                 cbSaveLoginData.IsChecked = Convert.ToBoolean(key.GetValue("SaveGmailAccount", false));
+                key.Close();
             }
             // Handlers are attached only after the initial IsChecked is set, so loading the saved
             // state does not write it straight back to the registry.
@@ -211,7 +212,7 @@ namespace DraveRia
                             if (GmailAccountList[i] != "")
                             {
                                 String strAccount = cbGmailUseName.Text;
-                                if (strAccount.Contains(GmailAccountList[i]))
+                                if (strAccount == GmailAccountList[i])
                                 {
                                     Finded = true;
                                     break;
@@ -259,6 +260,7 @@ namespace DraveRia
                 // Checked and Unchecked write the same thing, the current IsChecked value, so both
                 // handlers stay the same.
                 key.SetValue("SaveGmailAccount", cbSaveLoginData.IsChecked);
+                key.Close();
             }
         }
 
@@ -268,6 +270,7 @@ namespace DraveRia
             if (key != null)
             {
                 key.SetValue("SaveGmailAccount", cbSaveLoginData.IsChecked);
+                key.Close();
             }
         }
         #region PMPlayer
