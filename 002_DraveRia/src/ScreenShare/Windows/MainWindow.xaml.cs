@@ -63,8 +63,10 @@ public partial class MainWindow : Window
         _settings = preview ? new ClientSettings() : SettingsStore.Load();
         _ffmpeg = preview ? "随安装包配置 FFmpeg 编码器" : DependencyLocator.FindFfmpeg(_settings.FfmpegPath);
         ResolutionBox.ItemsSource = VideoFormats.Resolutions;
-        // A stored index out of range is clamped to the list of resolutions.
-        ResolutionBox.SelectedIndex = Math.Clamp(_settings.ResolutionIndex, 0, VideoFormats.Resolutions.Count - 1);
+        // A stored index out of range is clamped to the list of resolutions, in the settings as
+        // well, because the labels below index the list with it.
+        _settings.ResolutionIndex = Math.Clamp(_settings.ResolutionIndex, 0, VideoFormats.Resolutions.Count - 1);
+        ResolutionBox.SelectedIndex = _settings.ResolutionIndex;
         FrameRateBox.ItemsSource = VideoFormats.FrameRates;
         FrameRateBox.SelectedItem = _settings.FrameRate;
         AutoConnectBox.IsChecked = _settings.AutoConnect;
