@@ -286,8 +286,8 @@ namespace PMPlayerWPF
         /// </summary>
         private bool initIperf()
         {
-            // Anything but a whole number of seconds above zero is rejected, so Convert.ToInt32
-            // below always reads it.
+            // Anything but a whole number of seconds above zero is rejected; iTime is the test time
+            // below.
             int iTime;
             if (!int.TryParse(tbTestTime.Text, out iTime) || iTime <= 0)
             {
@@ -311,7 +311,7 @@ namespace PMPlayerWPF
                     {
                         this.btnEnableIperfServer.IsEnabled = false;
                     }
-                    this.iTestTime = Convert.ToInt32(tbTestTime.Text);
+                    this.iTestTime = iTime;
                     // A run that ended early leaves its countdown ticking; it stops here so only
                     // this run's timer counts.
                     if (aTimer != null)
