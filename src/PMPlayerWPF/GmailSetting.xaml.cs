@@ -11,9 +11,6 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Timers;
-using System.Timers;
-using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Media.Imaging;
 using System.Management;
 
@@ -75,7 +72,6 @@ namespace PMPlayerWPF
             InitCPUUsageCal();
             // InitPipeline posts its configuration before the player is created and initialised.
             InitPipeline();
-            Dictionary<String, object> initPara = new Dictionary<String, object>();
             m_pPMPlayer = new PMPlayerManaged();        // initialize
             m_pPMPlayer.Init();
 
@@ -147,7 +143,6 @@ namespace PMPlayerWPF
         {
             ProcessStartInfo infoStarter = new ProcessStartInfo();
 
-            string userName = System.Environment.UserName;
             StringBuilder nfoParams = new StringBuilder();
             string desktop = System.Environment.GetFolderPath(System.Environment.SpecialFolder.DesktopDirectory);
 
@@ -162,7 +157,7 @@ namespace PMPlayerWPF
             	nfoParams.Append("/nfo ").Append(desktop).Append("\\sysinfo.nfo");
                 infoStarter.Arguments = nfoParams.ToString();
             }
-            Process mProcess = System.Diagnostics.Process.Start(infoStarter);
+            System.Diagnostics.Process.Start(infoStarter);
         }
         
         void InitPipeline()
@@ -218,8 +213,7 @@ namespace PMPlayerWPF
 
         void OnLanDomainStatusChange(Dictionary<String, object> theData)
         {
-            Object stateObj = theData["STATE"];
-            PMDomainStatus state = (PMDomainStatus)stateObj;
+            PMDomainStatus state = (PMDomainStatus)theData["STATE"];
             switch (state)
             {
                 case PMDomainStatus.kDomainStatus_Login_Succeed:
@@ -236,8 +230,7 @@ namespace PMPlayerWPF
 
         void OnJingleDomainStatusChange(Dictionary<String, object> theData)
         {
-            Object stateObj = theData["STATE"];
-            PMDomainStatus state = (PMDomainStatus)stateObj;
+            PMDomainStatus state = (PMDomainStatus)theData["STATE"];
             switch (state)
             {
                 case PMDomainStatus.kDomainStatus_Login_Succeed:
@@ -282,10 +275,10 @@ namespace PMPlayerWPF
 
         private string getCurrentCpuUsage()
         {
-            StringBuilder SearchPrcocessPrefix = new StringBuilder();
-            SearchPrcocessPrefix.Append("select * from Win32_Process where ProcessID = ").Append(serverProcess.Id.ToString());
+            StringBuilder processQuery = new StringBuilder();
+            processQuery.Append("select * from Win32_Process where ProcessID = ").Append(serverProcess.Id.ToString());
             int percentProcessorTime = 0;
-            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(SearchPrcocessPrefix.ToString()))
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(processQuery.ToString()))
             using (ManagementObjectCollection results = searcher.Get())
             foreach (ManagementObject obj in results)
             {
@@ -317,8 +310,7 @@ namespace PMPlayerWPF
             using (ManagementObjectCollection results = searcher.Get())
             foreach (ManagementObject obj in results)
             {
-                var temp = obj["AvailableMBytes"];
-                availableRam = temp.ToString();
+                availableRam = obj["AvailableMBytes"].ToString();
             }
             return availableRam + "MB";
         }
@@ -364,8 +356,7 @@ namespace PMPlayerWPF
 
         void OnCalStatistics(Dictionary<String, object> theData)
         {
-            Object calStaObj = theData["VALUE"];
-            Boolean calStatisticsEnable = (Boolean)calStaObj;
+            Boolean calStatisticsEnable = (Boolean)theData["VALUE"];
             
             // Repeating the current state is ignored, so the counters reset only when statistics
             // go from off to on.
@@ -491,9 +482,9 @@ namespace PMPlayerWPF
                 m_FpsTotalTimeElapsed = 0;
 
                 //初始化本地时间资料
-                StringBuilder SearchPrcocessPrefix=new StringBuilder();
-                SearchPrcocessPrefix.Append("select * from Win32_Process where ProcessID = ").Append(serverProcess.Id.ToString());
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher(SearchPrcocessPrefix.ToString());
+                StringBuilder processQuery=new StringBuilder();
+                processQuery.Append("select * from Win32_Process where ProcessID = ").Append(serverProcess.Id.ToString());
+                ManagementObjectSearcher searcher = new ManagementObjectSearcher(processQuery.ToString());
                 // This takes the CPU baseline and the start time that getCurrentCpuUsage later
                 // compares against.
                 foreach (ManagementObject obj in searcher.Get())
@@ -585,8 +576,7 @@ namespace PMPlayerWPF
 
         private void OnCheckPoint(Dictionary<String, object> theData)
         {
-            Object stateObj = theData["CHECKPOINT"];
-            PMCheckPointType stage = (PMCheckPointType)stateObj;
+            PMCheckPointType stage = (PMCheckPointType)theData["CHECKPOINT"];
             switch (stage)
             {
                 case PMCheckPointType.kCheckPoint_Stage_SRScreenCaptureEncoder_Start:

@@ -52,8 +52,6 @@ namespace PMPlayerWPF
 
             if (createdNew == true)
             {
-                
-                MutexSecurity mSec = new MutexSecurity();
                 // initiallyOwned true makes this thread the owner; if another instance created it
                 // between OpenExisting failing and this call, createdNew comes back false and this
                 // copy exits.

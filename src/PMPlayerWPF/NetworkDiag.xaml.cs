@@ -154,7 +154,7 @@ namespace PMPlayerWPF
                     ns = oClient.GetStream();
                     // The first read drains the greeting and negotiation bytes before waiting for
                     // the login prompt.
-                    string strRecv = read(ns);
+                    read(ns);
                     // Each wait is capped at 3 seconds; on timeout the code proceeds anyway, so a
                     // slow device can still be marked connected.
                     Console.WriteLine(recvDataWaitWord("login:", 3));
@@ -376,8 +376,7 @@ namespace PMPlayerWPF
             try
             {
                 this.IperfClient = Process.Start((ProcessStartInfo)objStartInfo);
-                string output = string.Empty;
-                output = this.IperfClient.StandardOutput.ReadToEnd();
+                string output = this.IperfClient.StandardOutput.ReadToEnd();
                 this.Dispatcher.Invoke(new System.Action(() => { txtResults.Text += output; }));
                 this.IperfClient.WaitForExit();
             }

@@ -12,13 +12,13 @@ namespace PMPlayerWPF
     public partial class SoftwareInfo : Window
     {
         /// <summary>
-        /// Versions are read once at construction, not on each activation despite the method name.
+        /// Versions are read once, at construction.
         /// </summary>
         public SoftwareInfo()
         {
             InitializeComponent();
             this.MouseDown += new System.Windows.Input.MouseButtonEventHandler(SwInfo_MouseDown);
-            SwInfo_Activated();
+            ReadVersions();
         }
 
         private void SwInfo_MouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
@@ -29,7 +29,7 @@ namespace PMPlayerWPF
             }
         }
 
-        private void SwInfo_Activated()
+        private void ReadVersions()
         {
             // Without Info.ini the product version label stays empty; the DLL lines still run.
             if (File.Exists(System.Windows.Forms.Application.StartupPath + "\\Info.ini"))
