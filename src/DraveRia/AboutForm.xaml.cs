@@ -63,7 +63,7 @@ namespace DraveRia
         void tbEmail_MouseDown(object sender, MouseButtonEventArgs e)
         {
             if (tbEmail.Text != string.Empty)
-                try { System.Diagnostics.Process.Start("mailto:" + tbEmail.Text.ToString()); }
+                try { System.Diagnostics.Process.Start("mailto:" + tbEmail.Text); }
                 catch { }
         }
 
@@ -81,7 +81,7 @@ namespace DraveRia
         void tbWeb_MouseDown(object sender, MouseButtonEventArgs e)
         {
             if (tbWeb.Text != string.Empty)
-                try { System.Diagnostics.Process.Start(tbWeb.Text.ToString()); }
+                try { System.Diagnostics.Process.Start(tbWeb.Text); }
                 catch { }
         }
         #endregion ShowMethod

@@ -616,7 +616,7 @@ namespace DraveRia
         {
             if (this.IsVisible)
             {
-                lbLoginCode.Content = (object)m_loginCode;
+                lbLoginCode.Content = m_loginCode;
                 getAudioMute(0);
                 getAudioVolume(0);
                 getRadioBand(0);
@@ -886,7 +886,7 @@ namespace DraveRia
                 {
                     imMute.ToolTip = "Unmute";
                 }
-                VolumeSlider.Value = (double)1.0F;
+                VolumeSlider.Value = 1.0;
             }
             System.Windows.Media.ImageSource imageSource = new System.Windows.Media.Imaging.BitmapImage(imageUri);
             imMute.Source = imageSource;

@@ -105,7 +105,7 @@ namespace DraveRia
                     System.Windows.Media.BrushConverter brushConverter = new System.Windows.Media.BrushConverter();
                     // A value the converter cannot read throws, and the catch then skips every
                     // later setting, which keep their XAML defaults.
-                    string color = (string)ini.GetStrValue("Company", "Color", "#FFF0F0F0");
+                    string color = ini.GetStrValue("Company", "Color", "#FFF0F0F0");
                     System.Windows.Media.Brush brushColor = (System.Windows.Media.Brush)brushConverter.ConvertFrom(color);
                     this.brBase.Background = brushColor;
                     this.grBase.Background = brushColor;
@@ -128,7 +128,7 @@ namespace DraveRia
                     // Only left and top come from the file; right and bottom stay zero.
                     this.imCompanyLogo.Margin = new System.Windows.Thickness(ini.GetIntValue("Company", "Left", 10), ini.GetIntValue("Company", "Top", 4), 0, 0);
 
-                    color = (string)ini.GetStrValue("Company", "FontColor", "#FF000000");
+                    color = ini.GetStrValue("Company", "FontColor", "#FF000000");
                     System.Windows.Media.Brush brushFontColor = (System.Windows.Media.Brush)brushConverter.ConvertFrom(color);
                     this.lbProductName.Foreground = brushFontColor;
                     this.lbProductName.Content = ini.GetStrValue("Company", "Title", "ScreenShare");

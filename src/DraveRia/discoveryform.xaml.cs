@@ -306,10 +306,10 @@ namespace DraveRia
                     InitWindow.SetupWindowSF.ShowInTaskbar = false;
                     InitWindow.SetupWindowSF.Hide();
 
-                    BelongingsManagerManaged ppManaged = GmailSetting.m_pPMPlayer.GetBelongingsManager();
+                    BelongingsManagerManaged belongingsManager = GmailSetting.m_pPMPlayer.GetBelongingsManager();
 
                     // ask belongingsManager to stop discovering
-                    ppManaged.StopScanBelongings();
+                    belongingsManager.StopScanBelongings();
 
                     if (m_bDomainProbing == true)
                     {
