@@ -26,10 +26,10 @@ public partial class App : System.Windows.Application
     {
         base.OnStartup(e);
 
-        var diagnosticArg = e.Args.FirstOrDefault(a => a.StartsWith("--setup-diagnostics=", StringComparison.Ordinal));
+        var setupDiagnosticArg = e.Args.FirstOrDefault(a => a.StartsWith("--setup-diagnostics=", StringComparison.Ordinal));
         // Only the text after the prefix is kept; an argument of just the prefix yields an empty
         // path, which the file write then rejects.
-        var setupDiagnosticPath = diagnosticArg?["--setup-diagnostics=".Length..];
+        var setupDiagnosticPath = setupDiagnosticArg?["--setup-diagnostics=".Length..];
         if (setupDiagnosticPath is not null)
         {
             File.WriteAllText(setupDiagnosticPath, JsonSerializer.Serialize(await SetupService.InspectAsync(), new JsonSerializerOptions { WriteIndented = true }));
@@ -75,8 +75,8 @@ public partial class App : System.Windows.Application
             return;
         }
 
-        var displayArg = e.Args.FirstOrDefault(a => a.StartsWith("--diagnostics=", StringComparison.Ordinal));
-        var diagnosticPath = displayArg?["--diagnostics=".Length..];
+        var diagnosticArg = e.Args.FirstOrDefault(a => a.StartsWith("--diagnostics=", StringComparison.Ordinal));
+        var diagnosticPath = diagnosticArg?["--diagnostics=".Length..];
         if (diagnosticPath is not null)
         {
             var diagnosticDisplay = new DisplayService();

@@ -367,25 +367,24 @@ public static class SetupService
     internal static InspectionResult InterpretInspection(JsonElement? document, string transportError, int? exitCode)
     {
         var succeeded = exitCode == 0 && ReadBoolean(document, "success") == true;
-        var result = document;
-        string errorCode = ReadString(result, "errorCode");
-        bool? bundled = ReadBoolean(result, "bundledVerified");
+        string errorCode = ReadString(document, "errorCode");
+        bool? bundled = ReadBoolean(document, "bundledVerified");
         // A driver integrity error forces bundled to false. Otherwise a false from a failed run
         // becomes unknown (null), so a broken run is not reported as a mismatch.
         if (errorCode == "driver_integrity_failed") bundled = false;
         else if (!succeeded && bundled == false) bundled = null;
         // Inspection counts as succeeded only when the bundled files are positively verified.
         if (bundled != true) succeeded = false;
-        string message = ReadString(result, "message");
+        string message = ReadString(document, "message");
         // Duplicate and blank parts are dropped. For example, when the message equals the
         // transport error, it appears only once.
         string details = string.Join(
             "\n",
-            new[] { result?.GetRawText(), message, transportError }
+            new[] { document?.GetRawText(), message, transportError }
                 .Where(value => !string.IsNullOrWhiteSpace(value)).Distinct());
         var summary = bundled == false
             ? "随附驱动文件与安装清单不一致，请重新安装完整安装包。"
-            : ConciseFailure(result, details, "检查未完成");
+            : ConciseFailure(document, details, "检查未完成");
         return new InspectionResult(succeeded, bundled, succeeded ? "" : summary, details);
     }
 
